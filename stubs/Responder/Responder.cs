@@ -2,6 +2,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+
 using X509.Actors.Parsing;
 
 using Org.Mentalis.Security.Certificates;
