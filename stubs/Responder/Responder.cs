@@ -22,7 +22,7 @@ namespace X509.Actors
 			}
 			Send(sign, DateTime.UtcNow.ToString("o"), rB, request[5], request[1], kb);
 			answer=Receive();
-			if (request[2] != own || answer[0] != rB || answer[1] != own){
+			if (request[2] != own || answer[0] != rB || answer[1] != own || answer[2] != request[5]){
 				throw new Exception("not meant for " + own);
 			}
 			Console.WriteLine("authenticated " + request[5] + " " + SESSIONKEYS);
