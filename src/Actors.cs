@@ -62,7 +62,7 @@ namespace X509.Actors
 
 	public class Initiator(AbstractParser parser, string responderName, string hashAlgorithm) : AbstractActor(parser, hashAlgorithm)
 	{
-		// sends tA, rA, B, KA, A's encryption certificate; receives tB, rB, A, rA, KB; sends rB, B
+		// sends tA, rA, B, KA, A's encryption certificate; gets tB, rB, A, rA, KB; sends rB, B
 		public override bool EstablishKey(Certificate sign, Certificate enc, Certificate responder)
 		{
 			string rA=Convert.ToHexString(RandomNumberGenerator.GetBytes(16));

@@ -14,7 +14,9 @@ namespace X509.Actors.Parsing
 	{
 		public override void Write(Stream stream, byte[] message)
 		{
-			stream.Write([.. BitConverter.GetBytes(message.Length), .. message]);
+			BinaryWriter writer=new BinaryWriter(stream);
+			writer.Write(message.Length);
+			writer.Write(message);
 		}
 
 		public override byte[] Read(Stream stream)
