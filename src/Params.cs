@@ -61,7 +61,7 @@ namespace X509.StrongAuth
 			xmlConfigSource.Configs["General"].Set("parser","binary"); 
 			xmlConfigSource.Configs["General"].Set("compress", "off"); 
 			xmlConfigSource.Configs["General"].Set("warning", "off"); 
-			xmlConfigSource.Configs["General"].Set("hash_algorithm", "md5"); 
+			xmlConfigSource.Configs["General"].Set("hash_algorithm", "sha256"); 
 			xmlConfigSource.Configs["General"].Set("debug", "on");
 			xmlConfigSource.Configs["General"].Set("key_bits", "128");
 		

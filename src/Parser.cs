@@ -29,7 +29,7 @@ namespace X509.Util
 					field.SetValue(destination, Convert.ChangeType(pair.Length > 1 ? pair[1] : !pair[0].EndsWith("-"), field.FieldType));
 					given.Add(field);
 				}
-				catch (Exception){
+				catch {
 					error??=name == "?" ? "usage:" : "error: bad argument " + arg;
 				}
 			}

@@ -1,4 +1,4 @@
-// Stand-in for the Mentalis.org Security Library's Certificate: the members called, on X509Certificate2
+// Stand-in for the Mentalis.org Certificate: the members called, on X509Certificate2
 
 namespace Org.Mentalis.Security.Certificates
 {

@@ -51,6 +51,7 @@ public class X509ClientTests
 	public void ConfigFileIsWrittenThenRead()
 	{
 		Config("off", "on");
+		Assert.Contains("sha256", File.ReadAllText("X509Client.xml"));
 		Assert.Equal(1, Run("-h:x", "-sc:x", "-sp:x", "-ec:x", "-ep:x"));
 		Assert.Matches("cannot find certificate  x(?s).*cannot read config file.", output.ToString());
 	}

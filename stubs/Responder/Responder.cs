@@ -1,4 +1,4 @@
-// Stand-in for the responder (the server), on loopback. Arguments: PORT PFX PASSWORD [xml]
+// Stand-in for the responder, on loopback. Arguments: PORT PFX PASSWORD [xml]
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,7 +9,7 @@ using Org.Mentalis.Security.Certificates;
 
 namespace X509.Actors
 {
-	class Responder(AbstractParser parser) : AbstractActor(parser, "md5")
+	class Responder(AbstractParser parser) : AbstractActor(parser, "sha256")
 	{
 		public override bool EstablishKey(Certificate sign, Certificate enc, Certificate responder)
 		{
