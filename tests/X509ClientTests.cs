@@ -4,7 +4,7 @@ using Xunit;
 
 public class X509ClientTests
 {
-	StringWriter output=new StringWriter();
+	StringWriter output=new();
 
 	public X509ClientTests()
 	{
@@ -20,9 +20,15 @@ public class X509ClientTests
 		return (int)Assembly.Load("X509Client").EntryPoint.Invoke(null, [args]);
 	}
 
+	string Text()
+	{
+		lock (Console.Out)
+			return output.ToString();
+	}
+
 	bool Printed(string pattern)
 	{
-		return SpinWait.SpinUntil(() => Regex.IsMatch(output.ToString(), pattern), 5000);
+		return SpinWait.SpinUntil(() => Regex.IsMatch(Text(), pattern), 5000);
 	}
 
 	void Config(string from, string to)
@@ -35,7 +41,7 @@ public class X509ClientTests
 	{
 		new Thread(() => Assembly.Load("Responder").EntryPoint.Invoke(null, [new[] { "0", "localhost.pfx", "secret", parser }])) { IsBackground=true }.Start();
 		Assert.True(Printed(":\\d+\n"));
-		return Run([.. args, "-h:" + host, "-p" + Regex.Match(output.ToString(), ":\\d+").Value, "-sc:localhost.pfx", "-sp:secret"]);
+		return Run([.. args, "-h:" + host, "-p" + Regex.Match(Text(), ":\\d+").Value, "-sc:localhost.pfx", "-sp:secret"]);
 	}
 
 	[Fact]
@@ -44,7 +50,7 @@ public class X509ClientTests
 		Assert.Equal(1, Run());
 		Run("-?");
 		Run("-h:localhost");
-		Assert.Matches("use -\\? for help(?s).*port to listen to.*missing argument -signCertificate", output.ToString());
+		Assert.Matches("use -\\? for help(?s).*port to listen to.*missing argument -signCertificate", Text());
 	}
 
 	[Fact]
@@ -53,7 +59,7 @@ public class X509ClientTests
 		Config("off", "on");
 		Assert.Contains("sha256", File.ReadAllText("X509Client.xml"));
 		Assert.Equal(1, Run("-h:x", "-sc:x", "-sp:x", "-ec:x", "-ep:x"));
-		Assert.Matches("cannot find certificate  x(?s).*cannot read config file.", output.ToString());
+		Assert.Matches("cannot find certificate  x(?s).*cannot read config file.", Text());
 	}
 
 	[Fact]
@@ -61,7 +67,7 @@ public class X509ClientTests
 	{
 		Config("binary", "xml");
 		Client("localhost", "xml", "-ec:x", "-ep:x", "-e-");
-		Assert.Matches("succesfully authenticated!\n(?!session)", output.ToString());
+		Assert.Matches("succesfully authenticated!\n(?!session)", Text());
 	}
 
 	[Fact]
@@ -76,6 +82,6 @@ public class X509ClientTests
 	public void RefusesAnotherResponder()
 	{
 		Client("127.0.0.1", "", "-ec:x", "-ep:x", "-e-");
-		Assert.DoesNotContain("succesfully", output.ToString());
+		Assert.DoesNotContain("succesfully", Text());
 	}
 }
